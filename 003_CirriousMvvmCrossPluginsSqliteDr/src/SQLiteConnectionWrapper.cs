@@ -18,12 +18,12 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
         private static readonly object locker = new object();
 
         public SQLiteConnectionWrapper(string databasePath, bool storeDateTimeAsTicks = true, object key = null) 
-            : base(databasePath, storeDateTimeAsTicks, key)
+            : base(new SQLiteConnectionString(databasePath, storeDateTimeAsTicks, key))
         {
         }
         
         public SQLiteConnectionWrapper(string databasePath, SQLiteOpenFlags openFlags, bool storeDateTimeAsTicks = true, object key = null)
-            : base(databasePath, openFlags, storeDateTimeAsTicks, key)
+            : base(new SQLiteConnectionString(databasePath, openFlags, storeDateTimeAsTicks, key))
         {
         }
 
