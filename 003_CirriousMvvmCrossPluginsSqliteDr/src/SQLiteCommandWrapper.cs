@@ -141,9 +141,9 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
                 while (SQLite3.Step(stmt) == SQLite3.Result.Row)
                 {
                     var result = new Dictionary<string, object>();
-                    // Each column's target CLR type is fixed from the first row. It is the table's
-                    // declared type if recognised, otherwise the storage class of the first row's
-                    // value.
+                    // Each column's target CLR type is set from the first row. It is the table's
+                    // declared type if recognised, otherwise the storage class of the column's
+                    // first non-null value.
                     if (colTypes == null)
                     {
                         colTypes = new SQLite3.ColType[cols.Length];
@@ -189,6 +189,8 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
                                 // e.g if number 1 get stored into decimalColumn (declared type "decimal(10,4)"),
                                 // then 1 get stored as integer value. So 1 != 1.0000
                                 colTypes[i] = SQLite3.ColumnType(stmt, i);
+                                if (targetTypes[i] == typeof(object))
+                                    targetTypes[i] = this.GetSqliteColumnType(colTypes[i]);
                             }
 
                             var val = this.ReadCol(stmt, i, colTypes[i], targetTypes[i]);
@@ -365,7 +367,8 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
         }
 
         /// <summary>
-        /// Used when no declared type is known. Blob and Null storage classes give object.
+        /// Used when no declared type is known. Blob gives byte[]; Null gives object until a later
+        /// row gives the column a non-null value.
         /// </summary>
         private Type GetSqliteColumnType(SQLite3.ColType colType)
         {
@@ -377,6 +380,8 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
                     return typeof(int);
                 case SQLite3.ColType.Float:
                     return typeof(double);
+                case SQLite3.ColType.Blob:
+                    return typeof(byte[]);
                 default:
                     return typeof(object);
             }
@@ -444,6 +449,8 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
                                 // e.g if number 1 get stored into decimalColumn (declared type "decimal(10,4)"),
                                 // then 1 get stored as integer value. So 1 != 1.0000
                                 colTypes[i] = SQLite3.ColumnType(stmt, i);
+                                if (targetTypes[i] == typeof(object))
+                                    targetTypes[i] = this.GetSqliteColumnType(colTypes[i]);
                             }
 
                             reusedCollection[i] = this.ReadCol(stmt, i, colTypes[i], targetTypes[i]);
