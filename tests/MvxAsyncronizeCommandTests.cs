@@ -46,7 +46,7 @@ namespace Cirrious.MvvmCross.ViewModels.Tests
             var command = new MvxAsyncronizeCommand(() => { ranOn = Environment.CurrentManagedThreadId; release.Wait(); });
 
             Assert.Null(Execute(command).Caught);
-            var refused = Execute(command).Caught;
+            var refused = Record.Exception(() => Execute(command));
             release.Set();
             WaitFree(command);
 
@@ -67,7 +67,7 @@ namespace Cirrious.MvvmCross.ViewModels.Tests
             Assert.True(command.CanExecute());
 
             command.Exclude = 1;
-            Assert.IsType<MvxException>(Execute(command).Caught);
+            Assert.Throws<MvxException>(() => Execute(command));
             command.Exclude = 0;
             Assert.Null(Execute(command).Caught);
             WaitFree(command);

@@ -60,25 +60,31 @@ namespace Cirrious.MvvmCross.ViewModels
         /// <summary>
         /// Execute the command
         /// </summary>
-        public async void Execute(object parameter)
+        public void Execute(object parameter)
         {
             //Check this command executing 
             if (Interlocked.CompareExchange(ref _exclude, 1, 0) != 0)
             {
                 // A call made while a run is in progress fails here instead of queuing, since the
-                // exchange from 0 to 1 succeeds for only one caller.
+                // exchange from 0 to 1 succeeds for only one caller. It is thrown before the async
+                // part starts, so the caller can catch it.
                 throw new MvxException("Command is currently executing another task.");;
             }
-            try
+            Run();
+
+            async void Run()
             {
-                //Execute command action in Threadpool.
-                await Task.Run(() => _execute());
-            }
-            finally
-            {
-                // Kept in finally so a throwing action still clears the flag and later calls can
-                // run.
-                Interlocked.Exchange(ref _exclude, 0);
+                try
+                {
+                    //Execute command action in Threadpool.
+                    await Task.Run(() => _execute());
+                }
+                finally
+                {
+                    // Kept in finally so a throwing action still clears the flag and later calls can
+                    // run.
+                    Interlocked.Exchange(ref _exclude, 0);
+                }
             }
         }
 
