@@ -74,8 +74,8 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Tests
             var db = this.Open();
             db.CreateTable<Item>();
             var a = new Item { Name = "a" };
-            Assert.Equal(1, db.SaveItem(a));
-            db.SaveItem(new Item { Name = "b" });
+            db.SaveItem(a);
+            Assert.Equal(2, db.SaveItem(new Item { Name = "b" }));
             a.Name = "A";
             Assert.Equal(a.ID, db.SaveItem(a));
 

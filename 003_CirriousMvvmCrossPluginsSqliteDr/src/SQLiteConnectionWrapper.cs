@@ -209,8 +209,9 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
                 }
                 else 
                 {
-                    // Returns Insert's result, not item.ID.
-                    return this.Insert (item);
+                    // Insert sets the new ID on an AutoIncrement key, so both paths return the ID.
+                    this.Insert (item);
+                    return item.ID;
                 }
             }
         }
