@@ -109,15 +109,15 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Tests
         {
             var db = this.Open();
             var date = new DateTime(2026, 12, 13, 10, 20, 30);
-            db.Execute("create table T (I int, Y tinyint, S smallint, B bit, D datetime, M decimal(10,2), V varbinary(4), C nvarchar(9), N integer, R real, X text)");
-            db.CreateCommand("insert into T values (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)", 1, 2, 3, true, date, 4.5m, new byte[] { 7 }, "c", 5, 6.5, "x").ExecuteNonQuery();
+            db.Execute("create table T (I int, Y tinyint, S smallint, B bit, D datetime, M decimal(10,2), V varbinary(4), C nvarchar(9), N integer, R real, X text, L bigint)");
+            db.CreateCommand("insert into T values (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)", 1, 2, 3, true, date, 4.5m, new byte[] { 7 }, "c", 5, 6.5, "x", date.Ticks).ExecuteNonQuery();
 
             var select = db.CreateCommand("select * from T where I = ? and C = @c");
             select.Bind(1);
             select.Bind("@c", "c");
 
             var row = Assert.Single(select.ExecuteQuery("T"));
-            Assert.Equal(new object[] { 1, (byte)2, (short)3, true, date, 4.5m, new byte[] { 7 }, "c", 5, 6.5, "x" }, row.Values);
+            Assert.Equal(new object[] { 1, (byte)2, (short)3, true, date, 4.5m, new byte[] { 7 }, "c", 5, 6.5, "x", date.Ticks }, row.Values);
         }
 
         [Fact]

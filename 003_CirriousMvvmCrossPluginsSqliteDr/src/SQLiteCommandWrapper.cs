@@ -338,6 +338,11 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
                 return typeof(short);
             }
 
+            if (columnTypeStr == "bigint")
+            {
+                return typeof(long);
+            }
+
             if ((columnTypeStr == "bit") || (columnTypeStr == "boolean"))
             {
                 return typeof(bool);
