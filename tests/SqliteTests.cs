@@ -161,8 +161,8 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Tests
         {
             var db = this.Open();
             db.Execute("create table T (A, B blob)");
-            db.Execute("insert into T values (NULL, NULL), (2.5, x'0102')");
-            var expected = new[] { new object[] { null, null }, new object[] { 2.5, new byte[] { 1, 2 } } };
+            db.Execute("insert into T values (NULL, NULL), (2.5, x'0102'), (NULL, NULL)");
+            var expected = new[] { new object[] { null, null }, new object[] { 2.5, new byte[] { 1, 2 } }, new object[] { null, null } };
 
             var select = db.CreateCommand("select * from T");
             Assert.Equal(expected, select.ExecuteQuery("T").Select(row => row.Values.ToArray()));

@@ -174,7 +174,8 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
                         for (int i = 0; i < cols.Length; i++)
                         {
                             // Only a NULL storage class is sampled again; a non-null class, once
-                            // seen, is kept for all later rows.
+                            // seen, is kept for all later rows. ReadCol gets this row's own class,
+                            // so a later NULL still reads as null.
                             if (colTypes[i] == SQLite3.ColType.Null)
                             {
                                 // The affinity used to declare this column can be
@@ -193,7 +194,7 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
                                     targetTypes[i] = this.GetSqliteColumnType(colTypes[i]);
                             }
 
-                            var val = this.ReadCol(stmt, i, colTypes[i], targetTypes[i]);
+                            var val = this.ReadCol(stmt, i, SQLite3.ColumnType(stmt, i), targetTypes[i]);
                             result.Add(cols[i], val);
                         }
                     }
@@ -458,7 +459,7 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
                                     targetTypes[i] = this.GetSqliteColumnType(colTypes[i]);
                             }
 
-                            reusedCollection[i] = this.ReadCol(stmt, i, colTypes[i], targetTypes[i]);
+                            reusedCollection[i] = this.ReadCol(stmt, i, SQLite3.ColumnType(stmt, i), targetTypes[i]);
                         }
                     }
 
