@@ -112,8 +112,7 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Tests
             db.Execute("create table T (I int, Y tinyint, S smallint, B bit, D datetime, M decimal(10,2), V varbinary(4), C nvarchar(9), N integer, R real, X text, L bigint)");
             db.CreateCommand("insert into T values (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)", 1, 2, 3, true, date, 4.5m, new byte[] { 7 }, "c", 5, 6.5, "x", date.Ticks).ExecuteNonQuery();
 
-            var select = db.CreateCommand("select * from T where I = ? and C = @c");
-            select.Bind(1);
+            var select = db.CreateCommand("select * from T where I = ? and C = @c", 1);
             select.Bind("@c", "c");
 
             var row = Assert.Single(select.ExecuteQuery("T"));

@@ -42,12 +42,15 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
         }
 
         /// <summary>
-        /// Wraps the base command so values bound through the wrapper can be bound again for the
-        /// column-typed reads.
+        /// Wraps the base command so values bound through the wrapper, ps included, can be bound
+        /// again for the column-typed reads.
         /// </summary>
         public ISQLiteCommand CreateCommand(string cmdText, params object[] ps)
         {
-            return new SQLiteCommandWrapper(this, base.CreateCommand(cmdText, ps));
+            var command = new SQLiteCommandWrapper(this, base.CreateCommand(cmdText));
+            foreach (var p in ps)
+                command.Bind(p);
+            return command;
         }
 
         T ISQLiteConnection.ExecuteScalar<T>(string query, object[] args)
