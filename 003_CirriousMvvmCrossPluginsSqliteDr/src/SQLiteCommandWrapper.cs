@@ -211,7 +211,16 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
         private sqlite3_stmt Prepare()
         {
             var stmt = SQLite3.Prepare2(this.connection.Handle, this.CommandText);
-            this.BindAll(stmt);
+            try
+            {
+                this.BindAll(stmt);
+            }
+            catch
+            {
+                // The callers' finally is not reached yet, so a failed bind finalizes here.
+                SQLite3.Finalize(stmt);
+                throw;
+            }
             return stmt;
         }
 
