@@ -122,7 +122,7 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
         /// </summary>
         public IEnumerable<Dictionary<string, object>> ExecuteDeferredQuery(string tableName)
         {
-            var dbColumns = this.GetCoulumns(tableName);
+            var dbColumns = this.GetColumns(tableName);
 
             var stmt = this.Prepare();
             try
@@ -151,16 +151,16 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
 
                         for (int i = 0; i < cols.Length; i++)
                         {
-                            var declaredColType = SQLite3.ColumnType(stmt, i);
+                            var colType = SQLite3.ColumnType(stmt, i);
                             Type adoNetColumnType;
                             // The name match is case-insensitive because both sides are
                             // upper-cased.
                             if (!this.TryGetDbColumnType(dbColumns, cols[i].ToUpper(), out adoNetColumnType))
                             {
-                                adoNetColumnType = this.GetSqliteColumnType(declaredColType);
+                                adoNetColumnType = this.GetSqliteColumnType(colType);
                             }
 
-                            colTypes[i] = declaredColType;
+                            colTypes[i] = colType;
                             targetTypes[i] = adoNetColumnType;
 
                             var val = this.ReadCol(stmt, i, colTypes[i], targetTypes[i]);
@@ -410,7 +410,7 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
         /// </summary>
         public IEnumerable<object[]> ExecuteDeferredQueryWithReusableResultCollection(string tableName, object[] reusedCollection)
         {
-            var dbColumns = this.GetCoulumns(tableName);
+            var dbColumns = this.GetColumns(tableName);
             var stmt = this.Prepare();
             try
             {
@@ -433,14 +433,14 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
 
                         for (int i = 0; i < cols.Length; i++)
                         {
-                            var declaredColType = SQLite3.ColumnType(stmt, i);
+                            var colType = SQLite3.ColumnType(stmt, i);
                             Type adoNetColumnType;
                             if (!this.TryGetDbColumnType(dbColumns, cols[i].ToUpper(), out adoNetColumnType))
                             {
-                                adoNetColumnType = this.GetSqliteColumnType(declaredColType);
+                                adoNetColumnType = this.GetSqliteColumnType(colType);
                             }
 
-                            colTypes[i] = declaredColType;
+                            colTypes[i] = colType;
                             targetTypes[i] = adoNetColumnType;
 
                             reusedCollection[i] = this.ReadCol(stmt, i, colTypes[i], targetTypes[i]);
@@ -485,7 +485,7 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
         /// Returns null for a null or empty name. Embedded double quotes are doubled so the name
         /// stays one quoted identifier, e.g. a"b becomes "a""b".
         /// </summary>
-        private List<TableInfo> GetCoulumns(string tableName)
+        private List<TableInfo> GetColumns(string tableName)
         {
             if (!string.IsNullOrEmpty(tableName))
             {
