@@ -133,8 +133,7 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
 
                 for (int i = 0; i < cols.Length; i++)
                 {
-                    var name = SQLite3.ColumnName16(stmt, i);
-                    cols[i] = name;
+                    cols[i] = SQLite3.ColumnName16(stmt, i);
                 }
 
                 // Any result other than Row ends the loop; an empty result yields nothing.
@@ -420,8 +419,7 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
 
                 for (int i = 0; i < cols.Length; i++)
                 {
-                    var name = SQLite3.ColumnName16(stmt, i);
-                    cols[i] = name;
+                    cols[i] = SQLite3.ColumnName16(stmt, i);
                 }
 
                 while (SQLite3.Step(stmt) == SQLite3.Result.Row)
@@ -529,7 +527,7 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
             }
             else if (clrType == typeof(Int32))
             {
-                return (int)SQLite3.ColumnInt(stmt, index);
+                return SQLite3.ColumnInt(stmt, index);
             }
             else if (clrType == typeof(Boolean))
             {

@@ -186,7 +186,7 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
             {
                 // ToList runs the query while the lock is held. Returning the lazy query would run
                 // it after the lock is released.
-                return this.Table<T>().Select(i => i).ToList();
+                return this.Table<T>().ToList();
             }
         }
 
@@ -223,10 +223,7 @@ namespace Cirrious.MvvmCross.Plugins.Sqlite.Droid
         {
             lock (SQLiteConnectionWrapper.locker)
             {
-                lock (SQLiteConnectionWrapper.locker)
-                {
-                    return this.Delete<T>(id);
-                }
+                return this.Delete<T>(id);
             }
         }
 

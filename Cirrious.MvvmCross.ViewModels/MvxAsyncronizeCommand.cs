@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Cirrious.CrossCore.Exceptions;
-using Cirrious.MvvmCross.ViewModels;
 
 namespace Cirrious.MvvmCross.ViewModels
 {
@@ -68,7 +67,7 @@ namespace Cirrious.MvvmCross.ViewModels
                 // A call made while a run is in progress fails here instead of queuing, since the
                 // exchange from 0 to 1 succeeds for only one caller. It is thrown before the async
                 // part starts, so the caller can catch it.
-                throw new MvxException("Command is currently executing another task.");;
+                throw new MvxException("Command is currently executing another task.");
             }
             Run();
 
