@@ -9,8 +9,8 @@ namespace Cirrious.MvvmCross.ViewModels.Tests
     public class MvxAsyncronizeCommandTests
     {
         /// <summary>
-        /// Runs posted callbacks inline and keeps what they throw, so the exceptions of the async
-        /// void Execute can be seen.
+        /// Runs posted callbacks inline and keeps what they throw, so the action's exceptions, which
+        /// Execute's async void run posts to the context, can be seen.
         /// </summary>
         private class CatchingContext : SynchronizationContext
         {
